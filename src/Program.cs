@@ -114,7 +114,7 @@ namespace DataToExcel
                             {
                                 // The file name without its extension becomes the sheet name. Two
                                 // files that differ only in extension would give the same name.
-                                int num = text4.LastIndexOf('\\');
+                                int num = text4.LastIndexOf(Path.DirectorySeparatorChar);
                                 string text5 = text4.Substring(num + 1, text4.Length - num - 1);
                                 int num2 = text5.LastIndexOf('.');
                                 text5 = text5.Substring(0, num2);
@@ -970,6 +970,10 @@ namespace DataToExcel
             for (int i = sheet.FirstRowNum; i <= 100; i++)
             {
                 HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
+                if (hssfrow == null)
+                {
+                    continue;
+                }
                 for (int j = hssfrow.FirstCellNum; j <= 100; j++)
                 {
                     HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
