@@ -188,6 +188,7 @@ namespace DataToExcel
                                 // order Directory.GetFiles returns.
                                 hssfsheet2.CopyTo(hssfworkbook2, text5, true, true);
                             }
+                            fileStream.Close();
                         }
                         // This checks all files, not just the .xls ones, so a folder that holds
                         // only other files still writes an empty workbook.
@@ -579,22 +580,25 @@ namespace DataToExcel
                                                         case "System.Int32":
                                                         case "System.Int64":
                                                         case "System.Byte":
+                                                        case "System.SByte":
+                                                        case "System.UInt16":
+                                                        case "System.UInt32":
                                                             {
-                                                                int num12 = 0;
-                                                                // int.TryParse yields 0 for Int64 values outside the
-                                                                // Int32 range, and that 0 is written.
-                                                                int.TryParse(value, out num12);
+                                                                long num12 = 0;
+                                                                long.TryParse(value, out num12);
                                                                 hssfcell3.SetCellValue((double)num12);
                                                                 bool flag39 = row_column.ColumnName == "序号" && indexNo != 0;
                                                                 if (flag39)
                                                                 {
-                                                                    int.TryParse(indexNo.ToString(), out num12);
+                                                                    long.TryParse(indexNo.ToString(), out num12);
                                                                     hssfcell3.SetCellValue((double)num12);
                                                                 }
                                                                 continue;
                                                             }
                                                         case "System.Decimal":
                                                         case "System.Double":
+                                                        case "System.Single":
+                                                        case "System.UInt64":
                                                             {
                                                                 double num13 = 0.0;
                                                                 double.TryParse(value, out num13);
@@ -605,8 +609,7 @@ namespace DataToExcel
                                                             hssfcell3.SetCellValue("");
                                                             continue;
                                                     }
-                                                    // Column types not listed above, such as Single, are
-                                                    // written as empty text.
+                                                    // Column types not listed above are written as empty text.
                                                     hssfcell3.SetCellValue("");
                                                 }
                                             }
@@ -731,20 +734,25 @@ namespace DataToExcel
                                                     case "System.Int32":
                                                     case "System.Int64":
                                                     case "System.Byte":
+                                                    case "System.SByte":
+                                                    case "System.UInt16":
+                                                    case "System.UInt32":
                                                         {
-                                                            int num17 = 0;
-                                                            int.TryParse(value3, out num17);
+                                                            long num17 = 0;
+                                                            long.TryParse(value3, out num17);
                                                             hssfcell6.SetCellValue((double)num17);
                                                             bool flag54 = row_column.ColumnName == "序号" && indexNo != 0;
                                                             if (flag54)
                                                             {
-                                                                int.TryParse(indexNo.ToString(), out num17);
+                                                                long.TryParse(indexNo.ToString(), out num17);
                                                                 hssfcell6.SetCellValue((double)num17);
                                                             }
                                                             continue;
                                                         }
                                                     case "System.Decimal":
                                                     case "System.Double":
+                                                    case "System.Single":
+                                                    case "System.UInt64":
                                                         {
                                                             double num18 = 0.0;
                                                             double.TryParse(value3, out num18);
@@ -919,7 +927,7 @@ namespace DataToExcel
 
         /// <summary>
         /// Replaces oldStr in text cells of rows FirstRowNum to 100 and columns up to 100.
-        /// Placeholders further out stay unchanged. Numeric cells are treated as empty, and missing
+        /// Placeholders further out stay unchanged. Cells without text are treated as empty, and missing
         /// rows are skipped.
         /// </summary>
         private static void Replace(string oldStr, string newStr, HSSFSheet sheet)
@@ -939,7 +947,7 @@ namespace DataToExcel
                         {
                             CellType cellType = hssfcell.CellType;
                             CellType cellType2 = cellType;
-                            bool flag3 = cellType2 == CellType.Numeric;
+                            bool flag3 = cellType2 != CellType.String;
                             if (flag3)
                             {
                                 text = "";
@@ -982,7 +990,7 @@ namespace DataToExcel
                     {
                         CellType cellType = hssfcell.CellType;
                         CellType cellType2 = cellType;
-                        bool flag2 = cellType2 == CellType.Numeric;
+                        bool flag2 = cellType2 != CellType.String;
                         if (flag2)
                         {
                             text = "";
@@ -1044,7 +1052,7 @@ namespace DataToExcel
                         {
                             CellType cellType = hssfcell.CellType;
                             CellType cellType2 = cellType;
-                            bool flag3 = cellType2 == CellType.Numeric;
+                            bool flag3 = cellType2 != CellType.String;
                             if (flag3)
                             {
                                 text = "";

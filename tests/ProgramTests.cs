@@ -145,19 +145,23 @@ public class ProgramTests
         IRow query = template.CreateRow(0);
         query.CreateCell(0).SetCellValue("select 名称,数量 from 费用明细");
         query.CreateCell(1).SetCellValue(2);
-        template.CreateRow(1).CreateCell(0).SetCellValue("名称");
-        IRow marker = template.CreateRow(2);
+        IRow header = template.CreateRow(1);
+        header.CreateCell(0).SetCellValue("名称");
+        // A formula and a boolean cell are passed over by the placeholder search, and row 2 is left blank.
+        header.CreateCell(1).SetCellFormula("1+1");
+        header.CreateCell(2).SetCellValue(true);
+        IRow marker = template.CreateRow(3);
         string[] fields = { "&名称", "&数量", "&名称", "&数量" };
         for (int i = 0; i < fields.Length; i++) marker.CreateCell(i).SetCellValue(fields[i]);
-        template.CreateRow(3).CreateCell(0).SetCellValue("合计");
+        template.CreateRow(4).CreateCell(0).SetCellValue("合计");
         using (FileStream stream = File.Create(Path.Combine(dir, "导出格式", "两栏.xls"))) workbook.Write(stream);
 
         Run(dir, "路径=Data Source=report.db", "导出路径=两栏报表.xls", "报表列表=两栏.xls", "项目编号=P001");
 
         ISheet sheet = Read(Path.Combine(dir, "两栏报表.xls")).GetSheet("两栏");
-        Assert.Equal(new[] { "土方开挖", "120.5", "钢筋制作", "8" }, Enumerable.Range(0, 4).Select(c => Text(sheet, 2, c)));
-        Assert.Equal(new[] { "混凝土浇筑", "", "", "" }, Enumerable.Range(0, 4).Select(c => Text(sheet, 3, c)));
-        Assert.Equal("合计", Text(sheet, 4, 0));
+        Assert.Equal(new[] { "土方开挖", "120.5", "钢筋制作", "8" }, Enumerable.Range(0, 4).Select(c => Text(sheet, 3, c)));
+        Assert.Equal(new[] { "混凝土浇筑", "", "", "" }, Enumerable.Range(0, 4).Select(c => Text(sheet, 4, c)));
+        Assert.Equal("合计", Text(sheet, 5, 0));
     }
 
     [Fact]
