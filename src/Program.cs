@@ -35,11 +35,10 @@ namespace DataToExcel
             Console.Title = "excel";
             // The console title is set first so that FindWindow can find this console by it.
             // Passing 0 to ShowWindow hides the window, so only message boxes are shown.
-            IntPtr intPtr = Program.FindWindow("ConsoleWindowClass", "excel");
-            bool flag = intPtr != IntPtr.Zero;
-            if (flag)
+            IntPtr intPtr = FindWindow("ConsoleWindowClass", "excel");
+            if (intPtr != IntPtr.Zero)
             {
-                Program.ShowWindow(intPtr, 0U);
+                ShowWindow(intPtr, 0U);
             }
             HSSFWorkbook hssfworkbook = null;
             OleDbConnection oleDbConnection = null;
@@ -50,8 +49,7 @@ namespace DataToExcel
             {
 
                 string text2 = Application.StartupPath + "\\setdb.ini";
-                bool flag3 = !File.Exists(text2);
-                if (flag3)
+                if (!File.Exists(text2))
                 {
                     MessageBox.Show("没有找到配置文件，请检查！");
                     return;
@@ -59,26 +57,23 @@ namespace DataToExcel
                 else
                 {
                     string[] array = File.ReadAllLines(text2, Encoding.Default);
+                    string str;
+                    string str2;
                     // A settings file of one or two lines selects merge mode. Line 1 is "x=output
                     // file", and an optional line 2 "x=source folder". Any other line count
                     // selects database report mode.
-                    bool flag4 = array.Length == 1 || array.Length == 2;
-                    string str;
-                    string str2;
-                    if (flag4)
+                    if (array.Length == 1 || array.Length == 2)
                     {
                         string[] array2 = null;
                         string[] array3 = null;
-                        bool flag5 = array.Length == 1;
-                        if (flag5)
+                        if (array.Length == 1)
                         {
                             array2 = array[0].Split(new char[]
                             {
                                 '='
                             });
                         }
-                        bool flag6 = array.Length == 2;
-                        if (flag6)
+                        if (array.Length == 2)
                         {
                             array2 = array[0].Split(new char[]
                             {
@@ -89,28 +84,23 @@ namespace DataToExcel
                                 '='
                             });
                         }
-                        new List<ISheet>();
                         string text3 = Application.StartupPath + "\\导出报表";
-                        string str3 = Application.StartupPath + "\\导出格式\\导出模板\\" + "A.5.2 单位工程分类取费汇总表.xls";
                         // A non-blank value on line 2 replaces the default source folder.
-                        bool flag7 = array3 != null && array3[1].Trim() != "";
-                        if (flag7)
+                        if (array3 != null && array3[1].Trim() != "")
                         {
                             text3 = array3[1];
                         }
                         string[] files = Directory.GetFiles(text3);
                         HSSFWorkbook hssfworkbook2 = new HSSFWorkbook();
-                        string[] array4 = files;
-                        for (int i = 0; i < array4.Length; i++)
+                        for (int i = 0; i < files.Length; i++)
                         {
-                            string text4 = array4[i];
+                            string text4 = files[i];
                             fileStream = new FileStream(text4, FileMode.Open, FileAccess.Read);
                             // ".xlsx" is tested first because ".xls" is also a prefix of ".xlsx",
                             // so IndexOf(".xls") alone would accept new-format files. A result of
                             // 0 or less is rejected, so a file name that is only an extension
                             // never matches.
-                            bool flag8 = text4.IndexOf(".xlsx") <= 0 && text4.IndexOf(".xls") > 0;
-                            if (flag8)
+                            if (text4.IndexOf(".xlsx") <= 0 && text4.IndexOf(".xls") > 0)
                             {
                                 // The file name without its extension becomes the sheet name. Two
                                 // files that differ only in extension would give the same name.
@@ -119,15 +109,13 @@ namespace DataToExcel
                                 int num2 = text5.LastIndexOf('.');
                                 text5 = text5.Substring(0, num2);
                                 hssfworkbook = new HSSFWorkbook(fileStream);
-                                ISheet sheetAt = hssfworkbook.GetSheetAt(0);
-                                HSSFSheet hssfsheet2 = sheetAt as HSSFSheet;
+                                HSSFSheet hssfsheet2 = hssfworkbook.GetSheetAt(0) as HSSFSheet;
                                 // This opens the same file a second time, so the print setup,
                                 // margins and column widths below are copied from an identical,
                                 // freshly read copy of the sheet that is being prepared.
                                 FileStream fileStream2 = new FileStream(text4, FileMode.Open, FileAccess.Read);
                                 HSSFWorkbook hssfworkbook3 = new HSSFWorkbook(fileStream2);
-                                ISheet sheetAt2 = hssfworkbook3.GetSheetAt(0);
-                                HSSFSheet hssfsheet3 = sheetAt2 as HSSFSheet;
+                                HSSFSheet hssfsheet3 = hssfworkbook3.GetSheetAt(0) as HSSFSheet;
                                 hssfsheet2.PrintSetup.Landscape = hssfsheet3.PrintSetup.Landscape;
                                 hssfsheet2.PrintSetup.Scale = hssfsheet3.PrintSetup.Scale;
                                 hssfsheet2.PrintSetup.PaperSize = hssfsheet3.PrintSetup.PaperSize;
@@ -145,35 +133,31 @@ namespace DataToExcel
                                 for (int k = 0; k < hssfsheet2.LastRowNum; k++)
                                 {
                                     IRow row = hssfsheet2.GetRow(k);
-                                    bool flag9 = row != null;
-                                    if (flag9)
+                                    if (row != null)
                                     {
                                         int num3 = 0;
                                         for (int l = 0; l < 50; l++)
                                         {
                                             ICell cell = row.GetCell(l);
-                                            bool flag10 = cell != null && !cell.IsMergedCell;
-                                            if (flag10)
+                                            if (cell != null && !cell.IsMergedCell)
                                             {
                                                 // Merged cells are left out of the width estimate
                                                 // here. The report branch below counts them.
                                                 int byteCount = Encoding.UTF8.GetBytes(cell.ToString()).Length;
-                                                bool flag11 = byteCount > num3;
-                                                if (flag11)
+                                                if (byteCount > num3)
                                                 {
                                                     num3 = byteCount;
                                                 }
                                             }
                                         }
-                                        bool flag12 = num3 != 0;
-                                        if (flag12)
+                                        if (num3 != 0)
                                         {
                                             // Integer division gives 18 points for each started 60
                                             // UTF-8 bytes of the widest cell text. For example, 59
                                             // bytes gives 18, 60 gives 36 and 130 gives 54. A CJK
                                             // character counts as 3 bytes, so 20 of them already
                                             // take 60 bytes.
-                                            row.HeightInPoints = (float)(18 * ((num3 + 60) / 60));
+                                            row.HeightInPoints = 18 * ((num3 + 60) / 60);
                                             row.ZeroHeight = false;
                                         }
                                         else
@@ -192,16 +176,14 @@ namespace DataToExcel
                         }
                         // This checks all files, not just the .xls ones, so a folder that holds
                         // only other files still writes an empty workbook.
-                        bool flag13 = files.Length != 0;
-                        if (flag13)
+                        if (files.Length != 0)
                         {
                             // The default name uses only the current millisecond, 0–999, so two
                             // runs can produce the same name and overwrite the earlier file.
                             string str4 = Application.StartupPath + '\\' + DateTime.Now.Millisecond.ToString() + "导出excel.xls";
                             // The first line must contain "=", otherwise array2[1] throws. An
                             // empty value keeps the generated name.
-                            bool flag14 = array2[1] != "";
-                            if (flag14)
+                            if (array2[1] != "")
                             {
                                 str4 = array2[1];
                             }
@@ -234,11 +216,11 @@ namespace DataToExcel
                             string text10 = array5[0];
                             if (text10 != null)
                             {
-                                if (!(text10 == "路径"))
+                                if (text10 != "路径")
                                 {
-                                    if (!(text10 == "导出路径"))
+                                    if (text10 != "导出路径")
                                     {
-                                        if (!(text10 == "报表列表"))
+                                        if (text10 != "报表列表")
                                         {
                                             if (text10 == "报表标题")
                                             {
@@ -277,14 +259,11 @@ namespace DataToExcel
                             dicSetValue.Add(array5[0], array5[1]);
                         }
                         DataSet ds = null;
-                        string connectionString = str;
-                        oleDbConnection = new OleDbConnection(connectionString);
+                        oleDbConnection = new OleDbConnection(str);
                         oleDbConnection.Open();
                         OleDbDataAdapter oleDbDataAdapter = null;
                         string text11 = "";
                         DataTable dataTable = null;
-                        new DataTable();
-                        new DataTable();
                         string filePath = string.Empty;
                         HSSFWorkbook newWorkbook = new HSSFWorkbook();
                         Directory.GetFiles(Application.StartupPath + "\\导出格式");
@@ -300,13 +279,12 @@ namespace DataToExcel
                             hssfworkbook = new HSSFWorkbook(fileStream);
                             HSSFSheet hssfsheet4 = hssfworkbook.GetSheetAt(0) as HSSFSheet;
                             filePath = "";
-                            IRow row2 = hssfsheet4.GetRow(0) as HSSFRow;
+                            IRow row2 = hssfsheet4.GetRow(0);
                             // Cell A1 of each template holds the SELECT statement, and cell B1
                             // optionally holds a fixed data row count. A numeric B1 is turned into
                             // text here and parsed again below.
                             text11 = row2.GetCell(0).StringCellValue;
-                            bool flag15 = text11 != "";
-                            if (flag15)
+                            if (text11 != "")
                             {
                                 string[] array7 = text11.Split(new char[]
                                 {
@@ -319,15 +297,13 @@ namespace DataToExcel
                                 // the loop. A "from" as the last word throws.
                                 for (int l = 0; l < array7.Length; l++)
                                 {
-                                    bool flag16 = array7[l].ToLower() == "from";
-                                    if (flag16)
+                                    if (array7[l].ToLower() == "from")
                                     {
                                         text8 = array7[l + 1];
                                         break;
                                     }
                                 }
-                                bool flag17 = text8 != "";
-                                if (flag17)
+                                if (text8 != "")
                                 {
                                     // OLE DB binds "?" parameters by position, so the parameter
                                     // name given below is not used for matching.
@@ -335,8 +311,7 @@ namespace DataToExcel
                                     oleDbDataAdapter = new OleDbDataAdapter(text13, oleDbConnection);
                                     oleDbDataAdapter.SelectCommand.Parameters.AddWithValue("@tableName", text8);
                                     oleDbDataAdapter.Fill(ds);
-                                    bool flag18 = ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0;
-                                    if (flag18)
+                                    if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                                     {
                                         text6 = ds.Tables[0].Rows[0]["报表标题"].ToString();
                                         text7 = ds.Tables[0].Rows[0]["表格编号"].ToString();
@@ -351,10 +326,9 @@ namespace DataToExcel
                                 string hl = string.Empty;
                                 string cmdText = "select 值 from  xtbl where 项目编号=? and 变量='T' and 编号=21";
                                 oleDbDataAdapter = new OleDbDataAdapter(cmdText, oleDbConnection);
-                                oleDbDataAdapter.SelectCommand.Parameters.AddWithValue("@projectNo", dicSetValue["项目编号"].ToString().Trim());
+                                oleDbDataAdapter.SelectCommand.Parameters.AddWithValue("@projectNo", dicSetValue["项目编号"].Trim());
                                 oleDbDataAdapter.Fill(ds);
-                                bool flag19 = ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0;
-                                if (flag19)
+                                if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                                 {
                                     hl = ds.Tables[0].Rows[0]["值"].ToString();
                                 }
@@ -367,22 +341,18 @@ namespace DataToExcel
                                 ds = new DataSet();
                                 string cmdText2 = "select 值 from  xtbl where 项目编号=? and 变量='T' and 编号=29";
                                 oleDbDataAdapter = new OleDbDataAdapter(cmdText2, oleDbConnection);
-                                oleDbDataAdapter.SelectCommand.Parameters.AddWithValue("@projectNo", dicSetValue["项目编号"].ToString().Trim());
+                                oleDbDataAdapter.SelectCommand.Parameters.AddWithValue("@projectNo", dicSetValue["项目编号"].Trim());
                                 oleDbDataAdapter.Fill(ds);
                                 // A value for entry 29 other than "0" or empty is put in front of
                                 // the table number. For example, "3" and "A.1" give "3-A.1".
-                                bool flag20 = ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 && ds.Tables[0].Rows[0]["值"].ToString() != "0" && ds.Tables[0].Rows[0]["值"].ToString() != "";
-                                if (flag20)
+                                if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 && ds.Tables[0].Rows[0]["值"].ToString() != "0" && ds.Tables[0].Rows[0]["值"].ToString() != "")
                                 {
                                     text7 = ds.Tables[0].Rows[0]["值"].ToString() + "-" + text7;
                                 }
                                 ds = new DataSet();
-                                bool flag21 = row2.GetCell(1) != null;
-                                if (flag21)
+                                if (row2.GetCell(1) != null)
                                 {
-                                    CellType cellType = row2.GetCell(1).CellType;
-                                    CellType cellType2 = cellType;
-                                    if (cellType2 == CellType.Numeric)
+                                    if (row2.GetCell(1).CellType == CellType.Numeric)
                                     {
                                         filePath = row2.GetCell(1).NumericCellValue.ToString();
                                     }
@@ -394,25 +364,22 @@ namespace DataToExcel
                                 // The query row is removed so that it does not appear in the
                                 // output sheet. Its values were read above.
                                 hssfsheet4.RemoveRow(row2);
-                                bool flag22 = dicSetValue.ContainsKey("项目编号") && dicSetValue["项目编号"].ToString().Trim() != "";
-                                if (flag22)
+                                if (dicSetValue.ContainsKey("项目编号") && dicSetValue["项目编号"].Trim() != "")
                                 {
                                     // Every occurrence of the table name in the query is replaced,
                                     // so the name must not also appear elsewhere in the text, such
                                     // as in a column name. The project number from the settings is
                                     // placed inside quotes in the SQL text.
-                                    text11 = text11.Replace(text8.Trim(), "  " + text8 + " where 项目编号='" + dicSetValue["项目编号"].ToString() + "'");
+                                    text11 = text11.Replace(text8.Trim(), "  " + text8 + " where 项目编号='" + dicSetValue["项目编号"] + "'");
                                 }
-                                bool flag23 = hl != "";
-                                if (flag23)
+                                if (hl != "")
                                 {
                                     text11 = text11.Replace("汇率", hl);
                                 }
                                 oleDbDataAdapter = new OleDbDataAdapter(text11, oleDbConnection);
                                 oleDbDataAdapter.Fill(ds);
 
-                                bool flag24 = ds.Tables.Count == 0;
-                                if (!flag24)
+                                if (ds.Tables.Count != 0)
                                 {
                                     dataTable = ds.Tables[0];
 
@@ -423,29 +390,26 @@ namespace DataToExcel
                                     // "&" removed, which is the column name, to the column indexes
                                     // where it occurs: [0] is the first occurrence and [1] the
                                     // second. If no row has a marker, the result is -1.
-                                    int num5 = Program.Find("&", hssfsheet4, ref dictionary);
+                                    int num5 = Find("&", hssfsheet4, ref dictionary);
 
-                                    bool flag25 = num5 == -1;
-                                    if (flag25)
+                                    if (num5 == -1)
                                     {
                                         MessageBox.Show("无法找到插入位置");
                                         return;
                                     }
                                     int num6 = num5;
-                                    IRow row3 = hssfsheet4.GetRow(num5) as HSSFRow;
+                                    IRow row3 = hssfsheet4.GetRow(num5);
                                     // The row below the marker holds the labels for the closing
                                     // row. The last non-empty label cell supplies the style that
                                     // all closing cells get.
-                                    IRow row4 = hssfsheet4.GetRow(num5 + 1) as HSSFRow;
-                                    IRow row5 = hssfsheet4.GetRow(num5) as HSSFRow;
+                                    IRow row4 = hssfsheet4.GetRow(num5 + 1);
                                     HSSFCell hssfcell = row3.GetCell(1) as HSSFCell;
                                     int num7 = num5;
                                     Dictionary<int, string> validityCol = new Dictionary<int, string>();
                                     for (int i = row4.FirstCellNum; i < row4.LastCellNum; i++)
                                     {
                                         HSSFCell hssfcell2 = (HSSFCell)row4.GetCell(i);
-                                        bool flag26 = hssfcell2 != null && hssfcell2.StringCellValue != "";
-                                        if (flag26)
+                                        if (hssfcell2 != null && hssfcell2.StringCellValue != "")
                                         {
                                             validityCol.Add(i, hssfcell2.StringCellValue);
                                             hssfcell = hssfcell2;
@@ -453,14 +417,13 @@ namespace DataToExcel
                                     }
                                     // The marker text is cleared so that "&" fields never show in
                                     // the output. The cell styles stay, and new rows copy them.
-                                    for (int i = row5.FirstCellNum; i < row5.LastCellNum; i++)
+                                    for (int i = row3.FirstCellNum; i < row3.LastCellNum; i++)
                                     {
-                                        HSSFCell hssfcell2 = (HSSFCell)row5.GetCell(i);
+                                        HSSFCell hssfcell2 = (HSSFCell)row3.GetCell(i);
                                         hssfcell2.SetCellValue("");
                                     }
                                     int num8 = 0;
-                                    bool flag27 = filePath != "";
-                                    if (flag27)
+                                    if (filePath != "")
                                     {
                                         // This is the row for the closing labels. With a fixed
                                         // count it always sits N rows below the marker, for
@@ -485,10 +448,9 @@ namespace DataToExcel
                                         // with N = 20 and 30 data rows, rows 1–20 fill the first
                                         // column set and rows 21–30 fall through to the branch
                                         // below.
-                                        bool flag28 = filePath != "" && int.Parse(filePath) >= rowCnt;
-                                        if (flag28)
+                                        if (filePath != "" && int.Parse(filePath) >= rowCnt)
                                         {
-                                            HSSFRow hssfrow = (hssfsheet4.CreateRow(num5) as HSSFRow);
+                                            HSSFRow hssfrow = hssfsheet4.CreateRow(num5) as HSSFRow;
                                             for (int i = row3.FirstCellNum; i < row3.LastCellNum; i++)
                                             {
                                                 HSSFCell hssfcell4 = (HSSFCell)row3.GetCell(i);
@@ -506,39 +468,34 @@ namespace DataToExcel
                                             // advances it by 2, and a row with neither leaves it
                                             // unchanged. It replaces the 序号 value once it is
                                             // non-zero.
-                                            bool flag29 = dataTable.Columns.Contains("材料编号") && dataRow["材料编号"].ToString().Trim() != "";
-                                            if (flag29)
+                                            if (dataTable.Columns.Contains("材料编号") && dataRow["材料编号"].ToString().Trim() != "")
                                             {
                                                 indexNo++;
                                             }
-                                            bool flag30 = dataTable.Columns.Contains("定额编号") && dataRow["定额编号"].ToString().Trim() != "";
-                                            if (flag30)
+                                            if (dataTable.Columns.Contains("定额编号") && dataRow["定额编号"].ToString().Trim() != "")
                                             {
                                                 indexNo++;
                                             }
                                             HSSFCell hssfcell3 = null;
                                             foreach (DataColumn row_column in dataTable.Columns)
                                             {
-                                                bool flag31 = !dictionary.ContainsKey(row_column.ColumnName);
-                                                if (flag31)
+                                                if (!dictionary.ContainsKey(row_column.ColumnName))
                                                 {
                                                     continue;
                                                 }
                                                 int num9 = dictionary[row_column.ColumnName][0];
-                                                bool flag33 = hssfrow.GetCell(num9) == null;
-                                                if (flag33)
+                                                if (hssfrow.GetCell(num9) == null)
                                                 {
-                                                    hssfcell3 = (hssfrow.CreateCell(num9) as HSSFCell);
+                                                    hssfcell3 = hssfrow.CreateCell(num9) as HSSFCell;
                                                 }
                                                 else
                                                 {
-                                                    hssfcell3 = (hssfrow.GetCell(num9) as HSSFCell);
+                                                    hssfcell3 = hssfrow.GetCell(num9) as HSSFCell;
                                                 }
                                                 string value = dataRow[row_column].ToString();
                                                 // Empty values and the exact text "0" leave the cell
                                                 // blank, so zero amounts print as empty cells.
-                                                bool flag35 = value.ToString().Trim() == "" || value.ToString() == "0" || hssfcell3 == null;
-                                                if (!flag35)
+                                                if (value.Trim() != "" && value != "0" && hssfcell3 != null)
                                                 {
                                                     string type = row_column.DataType.ToString();
                                                     switch (type)
@@ -546,7 +503,7 @@ namespace DataToExcel
                                                         case "System.String":
                                                             {
                                                                 double num10;
-                                                                if (Program.isNumeric(value,out num10))
+                                                                if (isNumeric(value,out num10))
                                                                 {
                                                                     double num11 = 0.0;
                                                                     double.TryParse(value, out num11);
@@ -586,12 +543,10 @@ namespace DataToExcel
                                                             {
                                                                 long num12 = 0;
                                                                 long.TryParse(value, out num12);
-                                                                hssfcell3.SetCellValue((double)num12);
-                                                                bool flag39 = row_column.ColumnName == "序号" && indexNo != 0;
-                                                                if (flag39)
+                                                                hssfcell3.SetCellValue(num12);
+                                                                if (row_column.ColumnName == "序号" && indexNo != 0)
                                                                 {
-                                                                    long.TryParse(indexNo.ToString(), out num12);
-                                                                    hssfcell3.SetCellValue((double)num12);
+                                                                    hssfcell3.SetCellValue(indexNo);
                                                                 }
                                                                 continue;
                                                             }
@@ -622,7 +577,7 @@ namespace DataToExcel
                                         HSSFCell hssfcell6 = null;
                                         if (filePath == "")
                                         {
-                                            hssfrow2 = (hssfsheet4.CreateRow(num5) as HSSFRow);
+                                            hssfrow2 = hssfsheet4.CreateRow(num5) as HSSFRow;
                                             for (int l = row3.FirstCellNum; l < row3.LastCellNum; l++)
                                             {
                                                 HSSFCell hssfcell7 = (HSSFCell)row3.GetCell(l);
@@ -642,16 +597,14 @@ namespace DataToExcel
                                             // because num7 only moves forward here. In the example
                                             // of 20 plus 10 rows, rows 21–30 land in the same 10
                                             // sheet rows as rows 1–10.
-                                            hssfrow2 = (hssfsheet4.GetRow(num7) as HSSFRow);
+                                            hssfrow2 = hssfsheet4.GetRow(num7) as HSSFRow;
                                         }
 
-                                        bool flag41 = dataTable.Columns.Contains("材料编号") && dataRow["材料编号"].ToString().Trim() != "";
-                                        if (flag41)
+                                        if (dataTable.Columns.Contains("材料编号") && dataRow["材料编号"].ToString().Trim() != "")
                                         {
                                             indexNo++;
                                         }
-                                        bool flag42 = dataTable.Columns.Contains("定额编号") && dataRow["定额编号"].ToString().Trim() != "";
-                                        if (flag42)
+                                        if (dataTable.Columns.Contains("定额编号") && dataRow["定额编号"].ToString().Trim() != "")
                                         {
                                             indexNo++;
                                         }
@@ -660,8 +613,7 @@ namespace DataToExcel
                                             int num14 = 0;
                                             if (filePath != "")
                                             {
-                                                bool flag44 = !dictionary.ContainsKey(row_column.ColumnName);
-                                                if (flag44)
+                                                if (!dictionary.ContainsKey(row_column.ColumnName))
                                                 {
                                                     continue;
                                                 }
@@ -673,25 +625,22 @@ namespace DataToExcel
                                             }
                                             else
                                             {
-                                                bool flag45 = !dictionary.ContainsKey(row_column.ColumnName);
-                                                if (flag45)
+                                                if (!dictionary.ContainsKey(row_column.ColumnName))
                                                 {
                                                     continue;
                                                 }
                                                 num14 = dictionary[row_column.ColumnName][0];
                                             }
-                                            bool flag46 = hssfrow2.GetCell(num14) == null;
-                                            if (flag46)
+                                            if (hssfrow2.GetCell(num14) == null)
                                             {
-                                                hssfcell6 = (hssfrow2.CreateCell(num14) as HSSFCell);
+                                                hssfcell6 = hssfrow2.CreateCell(num14) as HSSFCell;
                                             }
                                             else
                                             {
-                                                hssfcell6 = (hssfrow2.GetCell(num14) as HSSFCell);
+                                                hssfcell6 = hssfrow2.GetCell(num14) as HSSFCell;
                                             }
                                             string value3 = dataRow[row_column].ToString();
-                                            bool flag48 = value3.ToString().Trim() == "" || value3.ToString() == "0" || hssfcell6 == null;
-                                            if (!flag48)
+                                            if (value3.Trim() != "" && value3 != "0" && hssfcell6 != null)
                                             {
                                                 string type2 = row_column.DataType.ToString();
                                                 switch (type2)
@@ -699,7 +648,7 @@ namespace DataToExcel
                                                     case "System.String":
                                                         {
                                                             double num15;
-                                                            if (Program.isNumeric(value3, out num15))
+                                                            if (isNumeric(value3, out num15))
                                                             {
                                                                 double num16 = 0.0;
                                                                 double.TryParse(value3, out num16);
@@ -709,10 +658,9 @@ namespace DataToExcel
                                                             {
                                                                 hssfcell6.SetCellValue(value3);
                                                             }
-                                                            bool flag53 = row_column.ColumnName == "序号" && indexNo != 0;
-                                                            if (flag53)
+                                                            if (row_column.ColumnName == "序号" && indexNo != 0)
                                                             {
-                                                                hssfcell6.SetCellValue((double)indexNo);
+                                                                hssfcell6.SetCellValue(indexNo);
                                                             }
                                                             continue;
                                                         }
@@ -740,12 +688,10 @@ namespace DataToExcel
                                                         {
                                                             long num17 = 0;
                                                             long.TryParse(value3, out num17);
-                                                            hssfcell6.SetCellValue((double)num17);
-                                                            bool flag54 = row_column.ColumnName == "序号" && indexNo != 0;
-                                                            if (flag54)
+                                                            hssfcell6.SetCellValue(num17);
+                                                            if (row_column.ColumnName == "序号" && indexNo != 0)
                                                             {
-                                                                long.TryParse(indexNo.ToString(), out num17);
-                                                                hssfcell6.SetCellValue((double)num17);
+                                                                hssfcell6.SetCellValue(indexNo);
                                                             }
                                                             continue;
                                                         }
@@ -770,15 +716,13 @@ namespace DataToExcel
                                         num5++;
                                         rowCnt++;
                                     }
-                                    bool flag56 = dataTable.Rows.Count > 0;
-                                    if (flag56)
+                                    if (dataTable.Rows.Count > 0)
                                     {
                                         HSSFRow hssfrow3 = hssfsheet4.CreateRow(num8) as HSSFRow;
                                         foreach (KeyValuePair<int, string> keyValuePair in validityCol)
                                         {
                                             HSSFCell hssfcell9 = hssfrow3.CreateCell(keyValuePair.Key) as HSSFCell;
-                                            bool flag57 = hssfcell != null;
-                                            if (flag57)
+                                            if (hssfcell != null)
                                             {
                                                 hssfcell9.CellStyle = hssfcell.CellStyle;
                                             }
@@ -787,22 +731,21 @@ namespace DataToExcel
                                     }
                                     // [#总页#] becomes the template's 1-based position in the report
                                     // list, not a count of pages.
-                                    Program.Replace("[#总页#]", (k + 1).ToString(), hssfsheet4);
-                                    bool flag58 = dicSetValue.ContainsKey("表格编号");
-                                    if (flag58)
+                                    Replace("[#总页#]", (k + 1).ToString(), hssfsheet4);
+                                    if (dicSetValue.ContainsKey("表格编号"))
                                     {
                                         // The settings entry "表格编号" is dropped so that the generic
                                         // loop below cannot fill [#表格编号#] before the number from
                                         // the database is applied.
                                         dicSetValue.Remove("表格编号");
                                     }
-                                    Program.Replace("[#表格标题#]", text6, hssfsheet4);
+                                    Replace("[#表格标题#]", text6, hssfsheet4);
                                     foreach (KeyValuePair<string, string> keyValuePair2 in dicSetValue)
                                     {
-                                        Program.Replace("[#" + keyValuePair2.Key + "#]", keyValuePair2.Value, hssfsheet4);
+                                        Replace("[#" + keyValuePair2.Key + "#]", keyValuePair2.Value, hssfsheet4);
                                     }
-                                    Program.Replace("[#表格编号#]", text7, hssfsheet4);
-                                    Program.Replace("[#汇率#]", hl, hssfsheet4);
+                                    Replace("[#表格编号#]", text7, hssfsheet4);
+                                    Replace("[#汇率#]", hl, hssfsheet4);
                                     int num20 = text12.LastIndexOf('\\');
                                     string sheetName = text12.Substring(num20 + 1, text12.Length - num20 - 1);
                                     int num21 = sheetName.LastIndexOf('.');
@@ -810,7 +753,7 @@ namespace DataToExcel
                                     // This strips leftover [#…#] placeholders from rows 0 up to
                                     // the data count plus 20. The range must reach past the data
                                     // and the closing row for the removal to apply there.
-                                    Program.FindClear(dataTable.Rows.Count + 20, hssfsheet4);
+                                    FindClear(dataTable.Rows.Count + 20, hssfsheet4);
                                     hssfsheet4.SetMargin(MarginType.TopMargin, 0.3);
                                     hssfsheet4.SetMargin(MarginType.BottomMargin, 0.0);
                                     hssfsheet4.SetMargin(MarginType.LeftMargin, 0.8);
@@ -822,28 +765,24 @@ namespace DataToExcel
                                     for (int i = num6; i < hssfsheet4.LastRowNum; i++)
                                     {
                                         IRow row6 = hssfsheet4.GetRow(i);
-                                        bool flag62 = row6 != null;
-                                        if (flag62)
+                                        if (row6 != null)
                                         {
                                             int num22 = 0;
                                             for (int j = 0; j < 50; j++)
                                             {
                                                 ICell cell2 = row6.GetCell(j);
-                                                bool flag63 = cell2 != null;
-                                                if (flag63)
+                                                if (cell2 != null)
                                                 {
                                                     int byteCount2 = Encoding.UTF8.GetBytes(cell2.ToString()).Length;
-                                                    bool flag64 = byteCount2 > num22;
-                                                    if (flag64)
+                                                    if (byteCount2 > num22)
                                                     {
                                                         num22 = byteCount2;
                                                     }
                                                 }
                                             }
-                                            bool flag65 = num22 != 0;
-                                            if (flag65)
+                                            if (num22 != 0)
                                             {
-                                                row6.HeightInPoints = (float)(19 * ((num22 + 60) / 60));
+                                                row6.HeightInPoints = 19 * ((num22 + 60) / 60);
                                                 row6.ZeroHeight = false;
                                             }
                                         }
@@ -851,7 +790,6 @@ namespace DataToExcel
 
                                     // Scale and paper size are fixed for every report. The margins
                                     // above replace whatever the template had.
-                                    hssfsheet4.PrintSetup.Landscape = hssfsheet4.PrintSetup.Landscape;
                                     hssfsheet4.PrintSetup.Scale = 100;
                                     hssfsheet4.PrintSetup.PaperSize = 9;
                                    
@@ -864,8 +802,7 @@ namespace DataToExcel
                         // A relative name, so the default report file goes to the current working
                         // directory, while merge mode writes under the program folder.
                         string str5 = DateTime.Now.Millisecond.ToString() + "excel.xls";
-                        bool flag66 = str2 != "";
-                        if (flag66)
+                        if (str2 != "")
                         {
                             str5 = str2;
                         }
@@ -881,8 +818,7 @@ namespace DataToExcel
             {
                 // Under a debugger the error is shown. Otherwise log.txt is overwritten with the
                 // latest exception on every failure.
-                bool isAttached = Debugger.IsAttached;
-                if (isAttached)
+                if (Debugger.IsAttached)
                 {
                     MessageBox.Show(ex5.Message);
                 }
@@ -899,8 +835,7 @@ namespace DataToExcel
             {
                 // The connection is closed on every path, including the early returns inside the
                 // try block.
-                bool flag67 = oleDbConnection != null;
-                if (flag67)
+                if (oleDbConnection != null)
                 {
                     oleDbConnection.Close();
                 }
@@ -936,19 +871,14 @@ namespace DataToExcel
             for (int i = sheet.FirstRowNum; i <= 100; i++)
             {
                 HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                bool flag = hssfrow != null;
-                if (flag)
+                if (hssfrow != null)
                 {
                     for (int j = hssfrow.FirstCellNum; j <= 100; j++)
                     {
                         HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                        bool flag2 = hssfcell != null;
-                        if (flag2)
+                        if (hssfcell != null)
                         {
-                            CellType cellType = hssfcell.CellType;
-                            CellType cellType2 = cellType;
-                            bool flag3 = cellType2 != CellType.String;
-                            if (flag3)
+                                                        if (hssfcell.CellType != CellType.String)
                             {
                                 text = "";
                             }
@@ -956,8 +886,7 @@ namespace DataToExcel
                             {
                                 text = hssfcell.StringCellValue;
                             }
-                            bool flag4 = text.Contains(oldStr);
-                            if (flag4)
+                            if (text.Contains(oldStr))
                             {
                                 hssfcell.SetCellValue(text.Replace(oldStr, newStr));
                             }
@@ -985,13 +914,9 @@ namespace DataToExcel
                 for (int j = hssfrow.FirstCellNum; j <= 100; j++)
                 {
                     HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                    bool flag = hssfcell != null;
-                    if (flag)
+                    if (hssfcell != null)
                     {
-                        CellType cellType = hssfcell.CellType;
-                        CellType cellType2 = cellType;
-                        bool flag2 = cellType2 != CellType.String;
-                        if (flag2)
+                                                if (hssfcell.CellType != CellType.String)
                         {
                             text = "";
                         }
@@ -999,13 +924,11 @@ namespace DataToExcel
                         {
                             text = hssfcell.StringCellValue;
                         }
-                        bool flag3 = text.Contains(str);
-                        if (flag3)
+                        if (text.Contains(str))
                         {
                             result = i;
                             text = text.Replace(str, "");
-                            bool flag4 = !dicNameList.ContainsKey(text);
-                            if (flag4)
+                            if (!dicNameList.ContainsKey(text))
                             {
                                 List<int> value = new List<int>
                                 {
@@ -1020,8 +943,7 @@ namespace DataToExcel
                         }
                     }
                 }
-                bool flag5 = result != -1;
-                if (flag5)
+                if (result != -1)
                 {
                     break;
                 }
@@ -1040,20 +962,15 @@ namespace DataToExcel
             string text = "";
             for (int i = sheet.FirstRowNum; i <= rowCount; i++)
             {
-                bool flag = sheet.GetRow(i) != null;
-                if (flag)
+                if (sheet.GetRow(i) != null)
                 {
                     HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
                     for (int j = hssfrow.FirstCellNum; j <= 100; j++)
                     {
                         HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                        bool flag2 = hssfcell != null;
-                        if (flag2)
+                        if (hssfcell != null)
                         {
-                            CellType cellType = hssfcell.CellType;
-                            CellType cellType2 = cellType;
-                            bool flag3 = cellType2 != CellType.String;
-                            if (flag3)
+                                                        if (hssfcell.CellType != CellType.String)
                             {
                                 text = "";
                             }
@@ -1061,29 +978,23 @@ namespace DataToExcel
                             {
                                 text = hssfcell.StringCellValue;
                             }
-                            text.Contains("(");
-                            bool flag4 = text.Contains("[#") && text.Contains("(");
-                            if (flag4)
+                            if (text.Contains("[#") && text.Contains("("))
                             {
                                 int num = text.IndexOf("[#");
                                 int num2 = text.IndexOf("#]");
-                                string oldValue = string.Empty;
-                                oldValue = text.Substring(num, num2 - num + 2);
+                                string oldValue = text.Substring(num, num2 - num + 2);
                                 text = text.Replace(oldValue, "");
                                 hssfcell.SetCellValue(text);
                             }
-                            bool flag6 = text.Contains("[#") && !text.Contains("(");
-                            if (flag6)
+                            if (text.Contains("[#") && !text.Contains("("))
                             {
                                 int length = text.IndexOf("[#");
-                                string value = string.Empty;
-                                value = text.Substring(0, length);
+                                string value = text.Substring(0, length);
                                 hssfcell.SetCellValue(value);
                             }
                         }
                     }
-                    bool flag7 = result != -1;
-                    if (flag7)
+                    if (result != -1)
                     {
                         break;
                     }
@@ -1101,8 +1012,7 @@ namespace DataToExcel
             for (int i = sheet.FirstRowNum; i <= rowCount; i++)
             {
                 HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                bool flag = hssfrow != null && (int)hssfrow.Height < 360;
-                if (flag)
+                if (hssfrow != null && hssfrow.Height < 360)
                 {
                     hssfrow.Height = 360;
                 }
