@@ -870,25 +870,25 @@ namespace DataToExcel
             string text = "";
             for (int i = sheet.FirstRowNum; i <= 100; i++)
             {
-                HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                if (hssfrow != null)
+                HSSFRow row = sheet.GetRow(i) as HSSFRow;
+                if (row != null)
                 {
-                    for (int j = hssfrow.FirstCellNum; j <= 100; j++)
+                    for (int j = row.FirstCellNum; j <= 100; j++)
                     {
-                        HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                        if (hssfcell != null)
+                        HSSFCell cell = (HSSFCell)row.GetCell(j);
+                        if (cell != null)
                         {
-                            if (hssfcell.CellType != CellType.String)
+                            if (cell.CellType != CellType.String)
                             {
                                 text = "";
                             }
                             else
                             {
-                                text = hssfcell.StringCellValue;
+                                text = cell.StringCellValue;
                             }
                             if (text.Contains(oldStr))
                             {
-                                hssfcell.SetCellValue(text.Replace(oldStr, newStr));
+                                cell.SetCellValue(text.Replace(oldStr, newStr));
                             }
                         }
                     }
@@ -906,23 +906,23 @@ namespace DataToExcel
             string text = "";
             for (int i = sheet.FirstRowNum; i <= 100; i++)
             {
-                HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                if (hssfrow == null)
+                HSSFRow row = sheet.GetRow(i) as HSSFRow;
+                if (row == null)
                 {
                     continue;
                 }
-                for (int j = hssfrow.FirstCellNum; j <= 100; j++)
+                for (int j = row.FirstCellNum; j <= 100; j++)
                 {
-                    HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                    if (hssfcell != null)
+                    HSSFCell cell = (HSSFCell)row.GetCell(j);
+                    if (cell != null)
                     {
-                        if (hssfcell.CellType != CellType.String)
+                        if (cell.CellType != CellType.String)
                         {
                             text = "";
                         }
                         else
                         {
-                            text = hssfcell.StringCellValue;
+                            text = cell.StringCellValue;
                         }
                         if (text.Contains(str))
                         {
@@ -964,33 +964,33 @@ namespace DataToExcel
             {
                 if (sheet.GetRow(i) != null)
                 {
-                    HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                    for (int j = hssfrow.FirstCellNum; j <= 100; j++)
+                    HSSFRow row = sheet.GetRow(i) as HSSFRow;
+                    for (int j = row.FirstCellNum; j <= 100; j++)
                     {
-                        HSSFCell hssfcell = (HSSFCell)hssfrow.GetCell(j);
-                        if (hssfcell != null)
+                        HSSFCell cell = (HSSFCell)row.GetCell(j);
+                        if (cell != null)
                         {
-                            if (hssfcell.CellType != CellType.String)
+                            if (cell.CellType != CellType.String)
                             {
                                 text = "";
                             }
                             else
                             {
-                                text = hssfcell.StringCellValue;
+                                text = cell.StringCellValue;
                             }
                             if (text.Contains("[#") && text.Contains("("))
                             {
-                                int num = text.IndexOf("[#");
-                                int num2 = text.IndexOf("#]");
-                                string oldValue = text.Substring(num, num2 - num + 2);
+                                int start = text.IndexOf("[#");
+                                int end = text.IndexOf("#]");
+                                string oldValue = text.Substring(start, end - start + 2);
                                 text = text.Replace(oldValue, "");
-                                hssfcell.SetCellValue(text);
+                                cell.SetCellValue(text);
                             }
                             if (text.Contains("[#") && !text.Contains("("))
                             {
                                 int length = text.IndexOf("[#");
                                 string value = text.Substring(0, length);
-                                hssfcell.SetCellValue(value);
+                                cell.SetCellValue(value);
                             }
                         }
                     }
@@ -1007,14 +1007,14 @@ namespace DataToExcel
         /// Row height is stored in twentieths of a point, so 360 raises every shorter row to 18
         /// points.
         /// </summary>
-        private static void SetHeigth(int rowCount, HSSFSheet sheet)
+        private static void SetHeight(int rowCount, HSSFSheet sheet)
         {
             for (int i = sheet.FirstRowNum; i <= rowCount; i++)
             {
-                HSSFRow hssfrow = sheet.GetRow(i) as HSSFRow;
-                if (hssfrow != null && hssfrow.Height < 360)
+                HSSFRow row = sheet.GetRow(i) as HSSFRow;
+                if (row != null && row.Height < 360)
                 {
-                    hssfrow.Height = 360;
+                    row.Height = 360;
                 }
             }
         }
